@@ -1,8 +1,5 @@
 namespace GlowStickOnBodyRestored;
 
-/// <summary>荧光棒寿命处理动作。</summary>
-internal enum GlowAction { None, KeepAlive, Revive }
-
 /// <summary>
 /// 荧光棒发光时长策略（纯逻辑）。
 /// 原版 GlowstickInstance 的状态机：Zero → FadeIn → One → FadeOut → Done。

@@ -46,7 +46,7 @@ internal static class StickTint
         "back", "front", "detail", "eye", "hair"
     };
 
-    public static void Apply(GameObject go, Color color, bool mounted)
+    public static void Apply(GameObject go, Color color, bool mounted, bool custom)
     {
         int id;
         try { id = go.GetInstanceID(); } catch { return; }
@@ -61,7 +61,7 @@ internal static class StickTint
         // is still used for the probe log below.
         try
         {
-            ApplyTo(target, color);
+            ApplyTo(target, color, custom);
         }
         catch
         {
@@ -290,8 +290,13 @@ internal static class StickTint
         return true;
     }
 
-    private static void ApplyTo(Target target, Color color)
+    /// <summary>
+    /// With custom set, the lights get the colour premultiplied by its alpha, as the patch gives
+    /// m_light; the materials keep the colour as given.
+    /// </summary>
+    private static void ApplyTo(Target target, Color color, bool custom)
     {
+        Color lightColor = custom ? RainbowRegistry.LightColor(color) : color;
         for (int i = 0; i < target.Materials.Length; i++)
         {
             Material material = target.Materials[i];
@@ -320,7 +325,7 @@ internal static class StickTint
             Light light = target.UnityLights[i];
             if (light != null)
             {
-                light.color = color;
+                light.color = lightColor;
             }
         }
 
@@ -329,7 +334,7 @@ internal static class StickTint
             EffectLight effectLight = target.EffectLights[i];
             if (effectLight != null)
             {
-                effectLight.Color = color;
+                effectLight.Color = lightColor;
             }
         }
     }
