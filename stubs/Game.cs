@@ -155,7 +155,7 @@ public static class InputMapper
 
 public sealed class CellSoundPlayer
 {
-    public void Post(uint eventID, Vector3 position) => Console.WriteLine($"[sound] event {eventID} at {position}");
+    public void Post(uint eventID, Vector3 position) => CellSound.Post(eventID, position);
 }
 
 public static class CellSound
@@ -222,17 +222,16 @@ public sealed class GlowstickInstance : Item
     public EffectLight m_light;
     public Color m_LightColorTarget = new(0.3f, 1f, 0.4f, 1f);
 
-    private eFadeState _seen;
-    private float _oneSince;
+    private float _timeInOne;
 
     /// <summary>
     /// The fade cycle: Zero, FadeIn up to full, s_lightLifeTime seconds in One (counted afresh
-    /// whenever the state was set to One from outside), FadeOut down to Done.
+    /// each time the stick is in One again), FadeOut down to Done.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (m_state == eFadeState.One && _seen != eFadeState.One) _oneSince = Time.time;
+        if (m_state != eFadeState.One) _timeInOne = 0f;
         switch (m_state)
         {
             case eFadeState.Zero:
@@ -245,11 +244,15 @@ public sealed class GlowstickInstance : Item
                 {
                     m_progression = 1f;
                     m_state = eFadeState.One;
-                    _oneSince = Time.time;
                 }
                 break;
             case eFadeState.One:
-                if (Time.time - _oneSince >= s_lightLifeTime) m_state = eFadeState.FadeOut;
+                _timeInOne += Time.deltaTime;
+                if (_timeInOne >= s_lightLifeTime)
+                {
+                    m_state = eFadeState.FadeOut;
+                    _timeInOne = 0f;
+                }
                 break;
             case eFadeState.FadeOut:
                 m_progression -= m_progressionSpeed * Time.deltaTime;
@@ -260,7 +263,6 @@ public sealed class GlowstickInstance : Item
                 }
                 break;
         }
-        _seen = m_state;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
