@@ -85,12 +85,22 @@ internal static class StickTint
 
     public static void Forget(int instanceId)
     {
-        Cache.Remove(instanceId);
+        if (Cache.Remove(instanceId, out Target target)) Release(target);
     }
 
     public static void Clear()
     {
+        foreach (Target target in Cache.Values) Release(target);
         Cache.Clear();
+    }
+
+    /// <summary>
+    /// Destroys the per-renderer material copies that Build took, which Unity would otherwise keep
+    /// until a full asset unload.
+    /// </summary>
+    private static void Release(Target target)
+    {
+        foreach (Material material in target.Materials) UnityEngine.Object.Destroy(material);
     }
 
     private static Target Build(GameObject go)
@@ -106,7 +116,7 @@ internal static class StickTint
         {
             Material material = null;
             // In Unity, renderer.material gives a per-renderer material instance, so tinting does
-            // not spill onto other objects sharing the material.
+            // not spill onto other objects sharing the material. Forget and Clear destroy it.
             try { material = renderer.material; } catch { }
             if (material == null)
             {

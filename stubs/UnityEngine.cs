@@ -12,10 +12,26 @@ namespace UnityEngine
     {
         private static int s_nextId;
         private readonly int _id = ++s_nextId;
+        private bool _destroyed;
 
         public string name { get; set; } = "";
 
         public int GetInstanceID() => _id;
+
+        /// <summary>As in Unity, a destroyed object compares equal to null.</summary>
+        public static void Destroy(Object obj)
+        {
+            if (obj is not null) obj._destroyed = true;
+        }
+
+        public static bool operator ==(Object a, Object b) =>
+            a is null || a._destroyed ? b is null || b._destroyed : ReferenceEquals(a, b);
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        public override bool Equals(object other) => ReferenceEquals(this, other);
+
+        public override int GetHashCode() => _id;
     }
 
     public sealed class GameObject : Object

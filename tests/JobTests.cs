@@ -139,15 +139,20 @@ public sealed class JobTests : HostTest
         Frames(2);
         int id = stick.gameObject.GetInstanceID();
         RainbowCycle cycle = RainbowRegistry.Get(id);
+        Material tinted = stick.GetComponent<MeshRenderer>().material;
 
         stick.OnDespawn();
         Assert.False(StickManager.IsLocalStick.ContainsKey(id));
         Assert.False(StickManager.IsValidStick.ContainsKey(id));
         Assert.NotSame(cycle, RainbowRegistry.Get(id));
         Assert.Equal(7f, GlowLifeRegistry.Baseline(id, 7f));
+        // The tinted material copy is destroyed with the stick, not left until an asset unload.
+        Assert.True(tinted == null);
 
-        Spawn(me, Marker);
+        tinted = Spawn(me, Marker).GetComponent<MeshRenderer>().material;
+        Frames(1);
         new GameStateManager().DoChangeState((eGameStateName)10);
+        Assert.True(tinted == null);
         Assert.Empty(StickManager.IsLocalStick);
         Assert.Empty(StickManager.IsValidStick);
         Assert.Contains($"[sound] event {AK.EVENTS.GLOWSTICKBOUNCE} at (0.00, -100.00, 0.00)", Out.ToString());
