@@ -11,8 +11,8 @@ namespace GlowStickOnBodyRestored
 
 		public static readonly Dictionary<int, bool> IsLocalStick = new Dictionary<int, bool>();
 		public static readonly Dictionary<int, bool> IsValidStick = new Dictionary<int, bool>();
-		private static readonly Vector3 Pos1 = new Vector3(0f, 3f, 0f);
-		private static readonly Vector3 Pos2 = new Vector3(0f, 1f, 0f);
+		private static readonly Vector3 PosLocal = new Vector3(0f, 3f, 0f);
+		private static readonly Vector3 PosRoot = new Vector3(0f, 1f, 0f);
 		private static readonly Vector3 PosLeg = new Vector3(-0.14f, 0f, 0.1f);
 		private static readonly Vector3 AngLeg = new Vector3(0f, 90f, 100f);
 		private static readonly Vector3 Scale = new Vector3(0.00001f, 0.00001f, 0.00001f);
@@ -28,28 +28,27 @@ namespace GlowStickOnBodyRestored
 			{
 				return;
 			}
-			_ = playerAgent.transform.gameObject;
 			GameObject gameObject = item.transform.gameObject;
 			// Collider and physics are switched off so the attached stick neither collides with
 			// nor is pushed by its owner's body.
-			BoxCollider component = gameObject.GetComponent<BoxCollider>();
-			if (component != null)
+			BoxCollider collider = gameObject.GetComponent<BoxCollider>();
+			if (collider != null)
 			{
-				component.enabled = false;
+				collider.enabled = false;
 			}
-			Rigidbody component2 = gameObject.GetComponent<Rigidbody>();
-			if (component2 != null)
+			Rigidbody rigidbody = gameObject.GetComponent<Rigidbody>();
+			if (rigidbody != null)
 			{
-				component2.mass = 0f;
-				component2.velocity = Vector3.zero;
-				component2.detectCollisions = false;
-				component2.useGravity = false;
-				component2.freezeRotation = true;
+				rigidbody.mass = 0f;
+				rigidbody.velocity = Vector3.zero;
+				rigidbody.detectCollisions = false;
+				rigidbody.useGravity = false;
+				rigidbody.freezeRotation = true;
 			}
 			// Only one stick per player stays valid: every stick already under this player is
 			// marked invalid before the new one is registered.
-			GlowstickInstance[] componentsInChildren = playerAgent.gameObject.GetComponentsInChildren<GlowstickInstance>();
-			foreach (GlowstickInstance glowstickInstance in componentsInChildren)
+			GlowstickInstance[] sticks = playerAgent.gameObject.GetComponentsInChildren<GlowstickInstance>();
+			foreach (GlowstickInstance glowstickInstance in sticks)
 			{
 				int instanceID = glowstickInstance.transform.gameObject.GetInstanceID();
 				if (IsValidStick.ContainsKey(instanceID))
@@ -63,22 +62,22 @@ namespace GlowStickOnBodyRestored
 			// is never seen in first person.
 			if (playerAgent.IsLocallyOwned)
 			{
-				gameObject.transform.localPosition = Pos1;
+				gameObject.transform.localPosition = PosLocal;
 				IsLocalStick[gameObject.GetInstanceID()] = true;
 				gameObject.transform.localScale = Scale;
 				return;
 			}
-			gameObject.transform.localPosition = Pos2;
+			gameObject.transform.localPosition = PosRoot;
 			IsLocalStick[gameObject.GetInstanceID()] = false;
 			// Other players' sticks start 1 unit above the root and move to the right thigh bone
 			// if one named RightUpperLeg_Roll exists, including inactive children.
-			TargetTransform[] componentsInChildren3 = playerAgent.GetComponentsInChildren<TargetTransform>(true);
-			for (int i = 0; i < componentsInChildren3.Length; i++)
+			TargetTransform[] targets = playerAgent.GetComponentsInChildren<TargetTransform>(true);
+			for (int i = 0; i < targets.Length; i++)
 			{
-				TargetTransform componentInChildren = componentsInChildren3[i];
-				if (componentInChildren.gameObject.name == "RightUpperLeg_Roll")
+				TargetTransform target = targets[i];
+				if (target.gameObject.name == "RightUpperLeg_Roll")
 				{
-					gameObject.transform.parent = componentInChildren.gameObject.transform;
+					gameObject.transform.parent = target.gameObject.transform;
 					gameObject.transform.localPosition = PosLeg;
 					gameObject.transform.localEulerAngles = AngLeg;
 					return;
