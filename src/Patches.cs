@@ -9,10 +9,9 @@ namespace GlowStickOnBodyRestored;
 internal static class Patches
 {
     /// <summary>
-    /// Hidden spawn marker. Patch_OnItemSpawn matches these exact coordinates with literals, so
-    /// both must change together.
+    /// Hidden spawn marker. Patch_OnItemSpawn matches these exact coordinates.
     /// </summary>
-    private static readonly Vector3 ZeroPos = new Vector3(0f, -2000f, 0f);
+    private static readonly Vector3 MarkerPos = new Vector3(0f, -2000f, 0f);
 
     /// <summary>
     /// ThrowingWeapon 是所有投掷武器的基类，按物品名判断是否为荧光棒后做假投掷。
@@ -51,10 +50,10 @@ internal static class Patches
                 itemData,
                 null,
                 ItemMode.Attached,
-                ZeroPos,
+                MarkerPos,
                 glowstick.transform.rotation,
                 glowstick.Owner.FPSCamera.CameraRayDir * 0f,
-                ZeroPos,
+                MarkerPos,
                 glowstick.Owner.CourseNode,
                 glowstick.Owner
             );
@@ -76,7 +75,7 @@ internal static class Patches
         static void Postfix(ItemReplicationManager __instance, pItemSpawnData spawnData, ItemReplicator replicator)
         {
             // Exact float compare against the marker. Any other spawn position is ignored.
-            if (replicator.Item.gameObject.name.Contains("Consumable_GlowStick_Instance") && spawnData.position.x == 0f && spawnData.position.y == -2000f && spawnData.position.z == 0f)
+            if (replicator.Item.gameObject.name.Contains("Consumable_GlowStick_Instance") && spawnData.position.x == MarkerPos.x && spawnData.position.y == MarkerPos.y && spawnData.position.z == MarkerPos.z)
             {
                 StickManager.SetParent(replicator.Item);
             }
@@ -136,8 +135,8 @@ internal static class Patches
                 else
                 {
                     gameObject.transform.parent = null;        // 脱离挂载点
-                    __instance.m_light.transform.position = ZeroPos;      // 位置复位
-                    gameObject.transform.localPosition = ZeroPos;
+                    __instance.m_light.transform.position = MarkerPos;      // 位置复位
+                    gameObject.transform.localPosition = MarkerPos;
                     // Returning skips the follow positioning for a parked stick.
                     return;     // 跳过自身位置更新
                 }
