@@ -112,7 +112,7 @@ internal static class Patches
             if (!StickManager.IsValidStick[id] && __instance.m_state == GlowstickInstance.eFadeState.One)
             {
                 __instance.m_progression = 1f;
-                __instance.m_progressionSpeed = 0.33333334f;
+                __instance.m_progressionSpeed = 1f / 3f;
                 __instance.m_state = GlowstickInstance.eFadeState.FadeOut;
             }
             // On Done, a managed stick that is not superseded is revived. Any other is detached
