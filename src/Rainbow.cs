@@ -106,8 +106,7 @@ namespace GlowStickOnBodyRestored
 	{
 		public static bool ShouldApply(bool enabled, bool onlyMounted, bool isMounted)
 		{
-			// Parsed as enabled && (!onlyMounted || isMounted), because | binds tighter than &&.
-			return enabled && !onlyMounted | isMounted;
+			return enabled && (!onlyMounted || isMounted);
 		}
 	}
 
